@@ -3,7 +3,7 @@ namespace PhoneKvm;
 /// <summary>
 /// PhoneButtonCombo maps any value other than Back and Home to the Alt+Tab shortcut.
 /// </summary>
-public enum PhoneButton { Back, Home, Recents }
+public enum PhoneButton { Back, Home, Recent }
 
 public static class KeyMap
 {
@@ -97,7 +97,7 @@ public static class KeyMap
     }
 
     /// <summary>Returns (modifierMask, keyUsage) for typing one ASCII character on a US layout.</summary>
-    public static (byte modifiers, byte usage)? CharToHid(char c)
+    public static (byte Modifiers, byte Usage)? CharToHid(char c)
     {
         // Capitals use the same usage as lowercase, plus the Shift bit 0x02.
         if (c is >= 'a' and <= 'z') return (0x00, (byte)(0x04 + (c - 'a')));
@@ -149,7 +149,7 @@ public static class KeyMap
     }
 
     /// <summary>Modifier mask and key usage of the keyboard shortcut for a phone navigation button.</summary>
-    public static (byte modifiers, byte usage) PhoneButtonCombo(PhoneButton button) => button switch
+    public static (byte Modifiers, byte Usage) PhoneButtonCombo(PhoneButton button) => button switch
     {
         PhoneButton.Back => (0x08, 0x2A),    // GUI+Backspace : back
         PhoneButton.Home => (0x08, 0x28),    // GUI+Enter : home

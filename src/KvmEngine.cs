@@ -610,7 +610,7 @@ public class KvmEngine : IDisposable
     {
         if (nCode < 0) return NativeMethods.CallNextHookEx(_mouseHook, nCode, wParam, lParam);
         var data = Marshal.PtrToStructure<NativeMethods.MSLLHOOKSTRUCT>(lParam);
-        int msg = wParam.ToInt32();
+        int msg = (int)wParam;
         if (!_acceptInjected && (data.flags & LLMHF_INJECTED) != 0)
         {
             // In phone mode injected vertical wheel still reaches the phone, and injected
@@ -744,7 +744,7 @@ public class KvmEngine : IDisposable
         var data = Marshal.PtrToStructure<NativeMethods.KBDLLHOOKSTRUCT>(lParam);
         if (!_acceptInjected && (data.flags & LLKHF_INJECTED) != 0)
             return NativeMethods.CallNextHookEx(_keyboardHook, nCode, wParam, lParam);
-        int msg = wParam.ToInt32();
+        int msg = (int)wParam;
         bool isDown = msg == WM_KEYDOWN || msg == WM_SYSKEYDOWN;
         bool isUp = msg == WM_KEYUP || msg == WM_SYSKEYUP;
         // Keys swallowed by this hook never reach the system key state, so in phone mode the

@@ -8,22 +8,22 @@ namespace PhoneKvm
     /// </summary>
     public static class PipeProtocol
     {
-        public const string PipeName = "PhoneKvmHost";
+        public const string Name = "PhoneKvmHost";
 
-        public const byte Mouse    = (byte)'M';
-        public const byte Keyboard = (byte)'K';
-        public const byte Quit     = (byte)'Q';
-        public const byte Status   = (byte)'S';
+        public const byte TypeMouse    = (byte)'M';
+        public const byte TypeKeyboard = (byte)'K';
+        public const byte TypeQuit     = (byte)'Q';
+        public const byte TypeStatus   = (byte)'S';
 
         // Payload length excluding the type byte; -1 for an unknown type.
         public static int PayloadLength(byte type)
         {
             switch (type)
             {
-                case Mouse:    return 6;
-                case Keyboard: return 8;
-                case Quit:     return 0;
-                case Status:   return 2;
+                case TypeMouse:    return 6;
+                case TypeKeyboard: return 8;
+                case TypeQuit:     return 0;
+                case TypeStatus:   return 2;
                 default:       return -1;
             }
         }
@@ -50,7 +50,7 @@ namespace PhoneKvm
 
         public static byte[] StatusFrame(int mouse, int keyboard)
         {
-            return Frame(Status, new[] { Clamp(mouse), Clamp(keyboard) });
+            return Frame(TypeStatus, new[] { Clamp(mouse), Clamp(keyboard) });
         }
 
         /// <summary>

@@ -105,7 +105,7 @@ public sealed class TouchpadReader : NativeWindow, IDisposable
         foreach (var d in _devices.Values)
             if (d.Preparsed != 0) Marshal.FreeHGlobal(d.Preparsed);
         _devices.Clear();
-        if (Handle != 0) DestroyHandle();
+        if (Handle != IntPtr.Zero) DestroyHandle();
     }
 
     protected override void WndProc(ref Message m)
