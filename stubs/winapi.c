@@ -13,6 +13,8 @@
  * Windows, each event goes to the newest hook of its kind first and changes
  * the cursor or key state only when the hook passes it on (returns 0).
  */
+#define _GNU_SOURCE
+#include <dlfcn.h>
 #include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -23,7 +25,7 @@
 #include <time.h>
 #include <unistd.h>
 
-/* The structures as NativeMethods.cs lays them out on x86_64. */
+/* The structures as NativeMethods.cs lays them out on a 64-bit system. */
 typedef intptr_t (*HookProc)(int code, intptr_t wparam, intptr_t lparam);
 typedef struct { int32_t x, y; } Point;
 typedef struct { Point pt; uint32_t mouseData, flags, time; uintptr_t extra; } MouseHook;
@@ -357,6 +359,19 @@ int phonekvm_input(const char *line)
     return -1;
 }
 
+/*
+ * A thread that ran a managed hook is attached to Mono, and Mono waits for it
+ * when the program ends; the FIFO reader leaves Mono after each line so it
+ * never keeps the program alive.
+ */
+static void leave_mono(void)
+{
+    void *(*root)(void) = (void *(*)(void))dlsym(RTLD_DEFAULT, "mono_get_root_domain");
+    void *(*attach)(void *) = (void *(*)(void *))dlsym(RTLD_DEFAULT, "mono_thread_attach");
+    void (*detach)(void *) = (void (*)(void *))dlsym(RTLD_DEFAULT, "mono_thread_detach");
+    if (root && attach && detach) detach(attach(root()));
+}
+
 /* Feeds every line of the FIFO to phonekvm_input, reopening it after each writer. */
 static void *fifo_thread(void *arg)
 {
@@ -380,6 +395,7 @@ static void *fifo_thread(void *arg)
             line[strcspn(line, "\r\n")] = '\0';
             if (line[strspn(line, " \t")] && phonekvm_input(line) != 0)
                 fprintf(stderr, "phonekvm-winapi: not understood: %s\n", line);
+            leave_mono();
         }
         fclose(f);
     }
