@@ -35,6 +35,19 @@ internal static class Stand
         return port;
     }
 
+    public static bool Listening(int port)
+    {
+        try
+        {
+            using var client = new TcpClient("127.0.0.1", port);
+            return true;
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
+    }
+
     public static string TempDir()
     {
         string dir = Path.Combine(Path.GetTempPath(), "phonekvm-test-" + Guid.NewGuid().ToString("N"));
@@ -106,6 +119,8 @@ internal sealed class Phone : IDisposable
 
     public void Subscribe(int n) => Ask("subscribe " + n, "ok " + n);
 
+    public void Unsubscribe(int n) => Ask("unsubscribe " + n, "ok " + n);
+
     /// <summary>Reports notified on characteristic N so far, oldest first.</summary>
     public List<byte[]> Reports(int n)
     {
@@ -147,4 +162,98 @@ internal sealed class Phone : IDisposable
     private static byte[] Hex(string hex) => Convert.FromHexString(hex);
 
     public void Dispose() => _client.Close();
+}
+
+/// <summary>
+/// The tray program's parts as Program joins them: a host started by HostLink, a phone subscribed
+/// to both input reports, and the engine on this thread with a Windows Forms context.
+/// Config, logs and licence files live in a temporary folder, inside the trial.
+/// </summary>
+internal sealed class EngineRig : IDisposable
+{
+    public static readonly DateTime T0 = new(2026, 12, 1, 9, 0, 0, DateTimeKind.Utc);
+
+    private readonly SynchronizationContext? _previous = SynchronizationContext.Current;
+    private readonly int _port;
+    private readonly List<string> _balloons = new();
+    public readonly string Dir;
+    public readonly HostLink Link = new();
+    public readonly Phone Phone;
+    public readonly Config Config;
+    public readonly KvmEngine Engine;
+
+    public EngineRig(bool subscribe = true, Action<Config>? setup = null, string? dir = null)
+    {
+        Dir = dir ?? Stand.TempDir();
+        AppPaths.OverrideDir = Dir;
+        Licence.Dir = Dir;
+        Licence.Now = () => T0;
+        Licence.ResetCache();
+        int port = _port = Stand.FreePort();
+        Environment.SetEnvironmentVariable("PHONEKVM_BLE_PORT", port.ToString());
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir);
+        Assert.True(Link.Start(), "host not reached");
+        try
+        {
+            Phone = new Phone(port);
+            if (subscribe)
+            {
+                Phone.Subscribe(Phone.KeyboardInput);
+                Phone.Subscribe(Phone.MouseInput);
+                Assert.True(Stand.Until(() => Link.MouseSubscribers == 1 && Link.KeyboardSubscribers == 1), "subscribers not reported");
+            }
+        }
+        catch
+        {
+            Link.QuitHost();
+            Link.Stop();
+            throw;
+        }
+        Config = Config.Load();
+        setup?.Invoke(Config);
+        Licence.TrialStart();
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        Engine = new KvmEngine(Link, Config);
+        Engine.Balloon += text => { lock (_balloons) _balloons.Add(text); };
+        Engine.Start();
+        NativeMethods.SetCursorPos(960, 540);
+    }
+
+    public List<string> Balloons
+    {
+        get { lock (_balloons) return _balloons.ToList(); }
+    }
+
+    public List<byte[]> Mouse => Phone.Reports(Phone.MouseInput);
+    public List<byte[]> Keyboard => Phone.Reports(Phone.KeyboardInput);
+
+    /// <summary>Pushes the pointer past the left edge into phone mode and forgets the reports so far.</summary>
+    public void EnterPhone()
+    {
+        Stand.Input("move -2000 0");
+        Assert.Equal(KvmMode.Phone, Engine.Mode);
+        Assert.True(Stand.Until(() => Mouse.Count >= 2), "entry push not sent");
+        Thread.Sleep(50);
+        Phone.Clear();
+    }
+
+    /// <summary>Keys as the PC's keyboard gives them: each one down, then all up in reverse.</summary>
+    public static void Keys(params int[] vks)
+    {
+        foreach (int vk in vks) Stand.Input("keydown 0x" + vk.ToString("X"));
+        foreach (int vk in Enumerable.Reverse(vks)) Stand.Input("keyup 0x" + vk.ToString("X"));
+    }
+
+    public void Dispose()
+    {
+        Engine.Dispose();
+        SystemGestures.RestoreAndWait(Config);
+        Link.QuitHost();
+        Link.Stop();
+        Phone.Dispose();
+        // The host is gone once its Bluetooth port is closed, so the next rig starts its own.
+        Stand.Until(() => !Stand.Listening(_port));
+        SynchronizationContext.SetSynchronizationContext(_previous);
+        AppPaths.OverrideDir = null;
+    }
 }
