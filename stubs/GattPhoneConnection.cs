@@ -12,6 +12,7 @@
 using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
+using PhoneKvm;
 
 namespace Windows.Devices.Bluetooth.GenericAttributeProfile;
 
@@ -83,14 +84,14 @@ internal sealed class GattPhoneConnection
 
     private static byte[]? FromHex(string hex)
     {
-        if (hex.Length % 2 != 0) return null;
-        var bytes = new byte[hex.Length / 2];
-        for (int i = 0; i < bytes.Length; i++)
+        try
         {
-            if (!byte.TryParse(hex.Substring(2 * i, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out bytes[i])) return null;
+            return Convert.FromHexString(hex);
         }
-
-        return bytes;
+        catch (FormatException)
+        {
+            return null;
+        }
     }
 
     private string Answer(string line)

@@ -1,7 +1,6 @@
 // A stand-in for the Bluetooth radio's view of nearby phones behind the WinRT device enumeration on
 // Windows, used under Mono: the phones are the lines "AA:BB:CC:DD:EE:FF Name [paired]" of the file
 // named by PHONEKVM_BT_DEVICES, and pairing sets or clears the trailing word "paired".
-using System.Globalization;
 
 namespace Windows.Devices.Enumeration;
 
@@ -31,7 +30,7 @@ internal static class NearbyPhones
     public static NearbyPhone? Find(ulong address) => Read().FirstOrDefault(p => p.Address == address);
 
     /// <summary>The address inside an id such as "Bluetooth#aa:bb:cc:dd:ee:ff", or null.</summary>
-    public static ulong? AddressFromId(string id) => ParseAddress(id.Substring(id.LastIndexOf('#') + 1));
+    public static ulong? AddressFromId(string id) => PhoneKvm.PhonePairer.ParseAddress(id.Substring(id.LastIndexOf('#') + 1));
 
     /// <summary>Rewrites the phone's line with or without the mark; false when it is not in the file.</summary>
     public static bool SetPaired(ulong address, bool paired)
@@ -59,20 +58,12 @@ internal static class NearbyPhones
     }
 
     /// <summary>Twelve hex digits, optionally split by ':' or '-', as a 48-bit number.</summary>
-    private static ulong? ParseAddress(string text)
-    {
-        string hex = text.Replace(":", string.Empty).Replace("-", string.Empty);
-        return hex.Length == 12 && ulong.TryParse(hex, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out ulong value)
-            ? value
-            : null;
-    }
-
     /// <summary>A trailing word "paired" is the mark only when a name comes before it.</summary>
     private static NearbyPhone? Parse(string line)
     {
         string text = line.Trim();
         int gap = text.IndexOfAny(Blanks);
-        if (ParseAddress(gap < 0 ? text : text.Substring(0, gap)) is not { } address) return null;
+        if (PhoneKvm.PhonePairer.ParseAddress(gap < 0 ? text : text.Substring(0, gap)) is not { } address) return null;
         string name = gap < 0 ? string.Empty : text.Substring(gap).Trim();
         int last = name.LastIndexOfAny(Blanks);
         bool paired = last > 0 && name.Substring(last + 1) == PairedMark;
