@@ -402,9 +402,9 @@ public class BleHidServer : IHidLink
                     return;
                 }
                 byte[] value = getValue();
-                // The whole value is sent whatever the request's offset; the offset is only
-                // logged.
-                request.RespondWithValue(CryptographicBuffer.CreateFromByteArray(value));
+                // The value is sent from the request's offset on, so a long read gets each piece
+                // in turn.
+                request.RespondWithValue(CryptographicBuffer.CreateFromByteArray(value.Skip((int)request.Offset).ToArray()));
                 Log.Write("read " + name + " offset=" + request.Offset + " len=" + value.Length);
             }
             catch (System.Exception ex)

@@ -149,7 +149,7 @@ internal sealed class PhonePairer : IDisposable
     /// </summary>
     public async Task<string?> FindIdByAddressAsync(ulong address)
     {
-        BluetoothDevice? device = await BluetoothDevice.FromBluetoothAddressAsync(address);
+        using BluetoothDevice? device = await BluetoothDevice.FromBluetoothAddressAsync(address);
         return device?.DeviceInformation.Id;
     }
 

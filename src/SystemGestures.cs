@@ -61,7 +61,8 @@ public static class SystemGestures
     public static void Restore(Config config) => Work.Add(() => { lock (Gate) RestoreNow(config); });
 
     /// <summary>Waits for anything already queued, three seconds at most, then restores on the calling thread, so a
-    /// wedged registry or settings broadcast just lets this go on instead of holding it back.</summary>
+    /// wedged registry or settings broadcast just lets this go on instead of holding it back. A worker that still
+    /// holds Gate three seconds later leaves the restore to the saved record, which the next start puts back.</summary>
     public static void RestoreAndWait(Config config)
     {
         using var done = new ManualResetEventSlim(false);
@@ -69,7 +70,8 @@ public static class SystemGestures
         // way, and a failure to queue is ignored so the restore below still happens.
         try { Work.Add(() => done.Set()); done.Wait(3000); } catch { }
         // Taking Gate means this cannot run while a queued suppress or restore is halfway through.
-        lock (Gate) RestoreNow(config);
+        if (!Monitor.TryEnter(Gate, 3000)) return;
+        try { RestoreNow(config); } finally { Monitor.Exit(Gate); }
     }
 
     /// <summary>The restore value as a nullable: <see cref="Absent"/> becomes null, meaning the value is to be

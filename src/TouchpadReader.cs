@@ -280,7 +280,7 @@ public sealed class TouchpadReader : NativeWindow, IDisposable
         if (d.Remaining <= 0)
         {
             // A count of zero by itself is the last event of a finger going up; there are no slots to count.
-            if (contactCount == 0 && d.LastDown != 0) { d.LastDown = 0; FinishFrame(d, 0, 0, 0); }
+            if (contactCount == 0 && d.LastDown != 0) FinishFrame(d, 0, 0, 0);
             return;
         }
         // A report never holds more slots than the pad declared; the rest of the frame's contacts

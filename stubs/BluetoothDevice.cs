@@ -4,7 +4,7 @@ using Windows.Devices.Enumeration;
 
 namespace Windows.Devices.Bluetooth;
 
-public sealed class BluetoothDevice
+public sealed class BluetoothDevice : IDisposable
 {
     private BluetoothDevice(DeviceInformation deviceInformation) => DeviceInformation = deviceInformation;
 
@@ -16,4 +16,9 @@ public sealed class BluetoothDevice
         NearbyPhone? phone = NearbyPhones.Find(bluetoothAddress);
         return phone is null ? null : new BluetoothDevice(new DeviceInformation(phone));
     });
+
+    /// <summary>Holds no link to let go of.</summary>
+    public void Dispose()
+    {
+    }
 }

@@ -43,11 +43,11 @@ public sealed class GattLocalCharacteristic
     }
 
     /// <summary>The value the handler responded with, or null for none.</summary>
-    internal byte[]? RequestRead()
+    internal byte[]? RequestRead(uint offset)
     {
         var handlers = ReadRequested;
         var exchange = new GattExchange(endIsAnswer: false);
-        return handlers is null ? null : exchange.Run(() => handlers(this, new GattReadRequestedEventArgs(exchange)));
+        return handlers is null ? null : exchange.Run(() => handlers(this, new GattReadRequestedEventArgs(exchange, offset)));
     }
 
     /// <summary>True once the handler responded or was done with the request.</summary>
@@ -83,22 +83,23 @@ public sealed class GattSubscribedClient
 public sealed class GattReadRequestedEventArgs
 {
     private readonly GattExchange _exchange;
+    private readonly uint _offset;
 
-    internal GattReadRequestedEventArgs(GattExchange exchange) => _exchange = exchange;
+    internal GattReadRequestedEventArgs(GattExchange exchange, uint offset) => (_exchange, _offset) = (exchange, offset);
 
     public Deferral GetDeferral() => _exchange.TakeDeferral();
 
-    public Task<GattReadRequest?> GetRequestAsync() => Task.FromResult<GattReadRequest?>(new GattReadRequest(_exchange));
+    public Task<GattReadRequest?> GetRequestAsync() => Task.FromResult<GattReadRequest?>(new GattReadRequest(_exchange, _offset));
 }
 
 public sealed class GattReadRequest
 {
     private readonly GattExchange _exchange;
 
-    internal GattReadRequest(GattExchange exchange) => _exchange = exchange;
+    internal GattReadRequest(GattExchange exchange, uint offset) => (_exchange, Offset) = (exchange, offset);
 
-    /// <summary>Phones always read a value whole.</summary>
-    public uint Offset => 0;
+    /// <summary>Where a long read continues: the first byte the phone still lacks.</summary>
+    public uint Offset { get; }
 
     public void RespondWithValue(IBuffer value) => _exchange.Finish(value.ToArray());
 }

@@ -1,11 +1,11 @@
 // A stand-in for the Bluetooth LE link between a phone and the WinRT GATT server on Windows, used
 // under Mono: one loopback TCP connection is one phone. Every line ("\n") gets an answer:
 //
-//   list           -> "char N UUID PROPS" per characteristic in creation order, then "end"
-//   read N         -> "value N HEX"   or "error N"
-//   write N HEX    -> "ok N"          or "error N"
-//   subscribe N    -> "ok N"          or "error N"   (also unsubscribe N)
-//   anything else  -> "error <what was wrong>"
+//   list            -> "char N UUID PROPS" per characteristic in creation order, then "end"
+//   read N [OFFSET] -> "value N HEX"   or "error N"   (a long read's next piece starts at OFFSET)
+//   write N HEX     -> "ok N"          or "error N"
+//   subscribe N     -> "ok N"          or "error N"   (also unsubscribe N)
+//   anything else   -> "error <what was wrong>"
 //
 // and the PC sends "notify N HEX" unasked to the phones subscribed to N. HEX is uppercase without
 // spaces (lowercase is accepted); PROPS is e.g. "Read|Notify".
@@ -112,8 +112,10 @@ internal sealed class GattPhoneConnection
         bool Has(GattCharacteristicProperties wanted) => c is not null && (c.Properties & wanted) != 0;
         switch (words[0])
         {
-            case "read" when words.Length == 2:
-                byte[]? value = Has(GattCharacteristicProperties.Read) ? c!.RequestRead() : null;
+            case "read" when words.Length is 2 or 3:
+                uint offset = 0;
+                if (words.Length == 3 && !uint.TryParse(words[2], NumberStyles.None, CultureInfo.InvariantCulture, out offset)) return "error bad offset: " + words[2];
+                byte[]? value = Has(GattCharacteristicProperties.Read) ? c!.RequestRead(offset) : null;
                 return value is null ? "error " + n : "value " + n + " " + ToHex(value);
             case "write" when words.Length == 3:
                 if (FromHex(words[2]) is not { } data) return "error bad hex: " + words[2];

@@ -115,7 +115,7 @@ internal sealed class Phone : IDisposable
     public int KeyboardInput => Index("2a4d", "Notify", 0);
     public int MouseInput => Index("2a4d", "Notify", 1);
 
-    public byte[] Read(int n) => Hex(Ask("read " + n, "value " + n).Last().Split(' ')[2]);
+    public byte[] Read(int n, int offset = 0) => Hex(Ask("read " + n + " " + offset, "value " + n).Last().Split(' ')[2]);
 
     public void Subscribe(int n) => Ask("subscribe " + n, "ok " + n);
 
