@@ -28,12 +28,12 @@ namespace PhoneKvm
 
             if (args.Length == 1 && args[0] == "host")
             {
-                return HostProcess.Run();
+                try { return HostProcess.Run(); } finally { Log.Flush(1000); }
             }
 
             if (args.Length >= 1 && args[0] == "pair")
             {
-                return PairHelper.Run(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(args, 1)));
+                try { return PairHelper.Run(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(args, 1))); } finally { Log.Flush(1000); }
             }
 
             if (args.Length == 0 || (args.Length == 1 && args[0] == "run"))
@@ -117,6 +117,7 @@ namespace PhoneKvm
                 {
                     Log.Write("could not reach the bluetooth host");
                     Console.WriteLine("could not reach the bluetooth host");
+                    Log.Flush(1000);
                     return 1;
                 }
 

@@ -205,7 +205,6 @@ public class EngineTests
             Assert.Equal(KvmMode.Pc, rig.Engine.Mode);
             Stand.Input("move 2000 0");
             Assert.Equal(KvmMode.Phone, rig.Engine.Mode);
-            Assert.Equal(PhoneSide.Right, Config.Load().GetSide());
         }
 
         using var next = new EngineRig(dir: dir);

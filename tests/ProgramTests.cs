@@ -129,6 +129,7 @@ public class ProgramTests
         Assert.True(Stand.Until(() => pair.Lines.Contains("result: Paired")), pair.Output);
         Assert.Matches(@"(?m)^pin: \d{6}$", pair.Output);
         Assert.Contains("AA:BB:CC:DD:EE:01 Green Phone paired", File.ReadAllLines(devices.Value));
+        Assert.Contains("pair result: Paired", pair.Log());
     }
 
     [Fact]
