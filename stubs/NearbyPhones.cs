@@ -57,7 +57,6 @@ internal static class NearbyPhones
         }
     }
 
-    /// <summary>Twelve hex digits, optionally split by ':' or '-', as a 48-bit number.</summary>
     /// <summary>A trailing word "paired" is the mark only when a name comes before it.</summary>
     private static NearbyPhone? Parse(string line)
     {

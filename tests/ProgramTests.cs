@@ -33,10 +33,11 @@ public class ProgramTests
         using var host = new Run("host", env: ("PHONEKVM_BLE_PORT", port.ToString()));
         Assert.True(Stand.Until(() => host.Log("phonekvm-host.log").Contains("READY"), 10_000), "host not advertising");
         using var phone = new Phone(port);
-        byte[] map = phone.Read(phone.Index("2a4b", "Read"));
+        int reportMap = phone.Index("2a4b", "Read");
+        byte[] map = phone.Read(reportMap);
         Assert.Equal(135, map.Length);
         // A long read goes on from the offset that the phone asks for.
-        Assert.Equal(map.Skip(22), phone.Read(phone.Index("2a4b", "Read"), 22));
+        Assert.Equal(map.Skip(22), phone.Read(reportMap, 22));
         phone.Subscribe(phone.KeyboardInput);
         phone.Subscribe(phone.MouseInput);
 
