@@ -150,9 +150,9 @@ internal sealed class PairWindow : Form
             FoundDevice device = item.Device;
             if (device.IsPaired)
             {
-                string heading = "This phone is already paired with this PC.\n\n" +
+                string message = "This phone is already paired with this PC.\n\n" +
                     "To pair again, first open the phone's Bluetooth settings and forget this PC there. Then click Yes.";
-                if (MessageBox.Show(this, heading, Text, MessageBoxButtons.YesNo) != DialogResult.Yes)
+                if (MessageBox.Show(this, message, Text, MessageBoxButtons.YesNo) != DialogResult.Yes)
                 {
                     return;
                 }
@@ -218,7 +218,7 @@ internal sealed class PairWindow : Form
     {
         foreach (object? item in _list.Items)
         {
-            if (item is DeviceItem didItem && string.Equals(didItem.Device.Id, id, StringComparison.OrdinalIgnoreCase))
+            if (item is DeviceItem deviceItem && string.Equals(deviceItem.Device.Id, id, StringComparison.OrdinalIgnoreCase))
             {
                 return _list.Items.IndexOf(item);
             }

@@ -33,7 +33,7 @@ namespace PhoneKvm
 
             if (args.Length >= 1 && args[0] == "pair")
             {
-                try { return PairHelper.Run(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(args, 1))); } finally { Log.Flush(1000); }
+                try { return PairHelper.Run(args.Skip(1).ToArray()); } finally { Log.Flush(1000); }
             }
 
             if (args.Length == 0 || (args.Length == 1 && args[0] == "run"))

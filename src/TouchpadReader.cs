@@ -188,7 +188,7 @@ public sealed class TouchpadReader : NativeWindow, IDisposable
             LogOnce("touchpad: HidP_GetCaps failed (not a precision touchpad?)");
             return d;
         }
-        var n = (ushort)caps.NumberInputValueCaps;
+        var n = caps.NumberInputValueCaps;
         // Each HIDP_VALUE_CAPS entry is 72 bytes. The offsets read below are UsagePage 0,
         // LinkCollection 6, IsRange 12, LogicalMin 40, LogicalMax 44 and NotRange.Usage 56.
         var entryBytes = 72;                         // HIDP_VALUE_CAPS
