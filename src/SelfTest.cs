@@ -154,11 +154,11 @@ public static class SelfTest
         byte[] motion = HidReports.Mouse(0, 5, 0, 0);
         byte[] still = HidReports.Mouse(0, 0, 0, 0);
         byte[] pressed = HidReports.Mouse(1, 5, 0, 0);
-        Check("link: plain motion is droppable", HostLink.IsMotionOnly(77, motion, 0));
-        Check("link: button release is never dropped", !HostLink.IsMotionOnly(77, still, 1));
-        Check("link: button press with motion is never dropped", !HostLink.IsMotionOnly(77, pressed, 0));
-        Check("link: motion during a drag is droppable", HostLink.IsMotionOnly(77, pressed, 1));
-        Check("link: keyboard frames are never dropped", !HostLink.IsMotionOnly(75, new byte[8], 0));
+        Check("link: plain motion is droppable", HostLink.IsMotionOnly(PipeProtocol.TypeMouse, motion, 0));
+        Check("link: button release is never dropped", !HostLink.IsMotionOnly(PipeProtocol.TypeMouse, still, 1));
+        Check("link: button press with motion is never dropped", !HostLink.IsMotionOnly(PipeProtocol.TypeMouse, pressed, 0));
+        Check("link: motion during a drag is droppable", HostLink.IsMotionOnly(PipeProtocol.TypeMouse, pressed, 1));
+        Check("link: keyboard frames are never dropped", !HostLink.IsMotionOnly(PipeProtocol.TypeKeyboard, new byte[8], 0));
 
         // Log: the background writer's order stays the call order.
         string realFile = Log.FileName;
@@ -181,11 +181,10 @@ public static class SelfTest
         try { File.Delete(probePath); } catch { }
     }
 
-    private static (bool controlHeld, bool altHeld, bool shiftHeld) Decide(
-        KvmMode mode, byte modifiers, bool syncControl, bool syncAlt, bool shiftAsync)
+    private static (bool Ctrl, bool Alt, bool Shift) Decide(
+        KvmMode mode, byte modifiers, bool asyncCtrl, bool asyncAlt, bool asyncShift)
     {
-        var d = KvmEngine.DecideModifiers(mode, modifiers, syncControl, syncAlt, shiftAsync);
-        return (d.Item1, d.Item2, d.Item3);
+        return KvmEngine.DecideModifiers(mode, modifiers, asyncCtrl, asyncAlt, asyncShift);
     }
 
     // --- licence ---
@@ -652,25 +651,25 @@ public static class SelfTest
 
     private static void PipeProtocolChecks()
     {
-        Check("pipe mouse payload length", PipeProtocol.PayloadLength(77) == 6);
-        Check("pipe keyboard payload length", PipeProtocol.PayloadLength(75) == 8);
-        Check("pipe quit payload length", PipeProtocol.PayloadLength(81) == 0);
-        Check("pipe status payload length", PipeProtocol.PayloadLength(83) == 2);
+        Check("pipe mouse payload length", PipeProtocol.PayloadLength(PipeProtocol.TypeMouse) == 6);
+        Check("pipe keyboard payload length", PipeProtocol.PayloadLength(PipeProtocol.TypeKeyboard) == 8);
+        Check("pipe quit payload length", PipeProtocol.PayloadLength(PipeProtocol.TypeQuit) == 0);
+        Check("pipe status payload length", PipeProtocol.PayloadLength(PipeProtocol.TypeStatus) == 2);
         Check("pipe unknown payload length", PipeProtocol.PayloadLength(88) == -1);
 
-        byte[] frame = PipeProtocol.Frame(77, new byte[6]);
-        Check("pipe mouse frame", frame.Length == 7 && frame[0] == 77);
+        byte[] frame = PipeProtocol.Frame(PipeProtocol.TypeMouse, new byte[6]);
+        Check("pipe mouse frame", frame.Length == 7 && frame[0] == PipeProtocol.TypeMouse);
         bool threw = false;
         try
         {
-            PipeProtocol.Frame(75, new byte[7]);
+            PipeProtocol.Frame(PipeProtocol.TypeKeyboard, new byte[7]);
         }
         catch (ArgumentException)
         {
             threw = true;
         }
         Check("pipe wrong payload size throws", threw);
-        Check("pipe status frame", Bytes(PipeProtocol.StatusFrame(1, 300), 83, 1, 255));
+        Check("pipe status frame", Bytes(PipeProtocol.StatusFrame(1, 300), PipeProtocol.TypeStatus, 1, 255));
     }
 
     private static void PhonePairerChecks()
@@ -837,11 +836,11 @@ public static class SelfTest
 
         // 399 milliseconds after the crossing the push is still blocked.
         clockNow = 1399L;
-        Check("guard stays up after 399 ms", clockNow > 0L && !c.PhoneMove(100) && c.ReturnGuardActive);
+        Check("guard stays up after 399 ms", !c.PhoneMove(100) && c.ReturnGuardActive);
 
         // Four hundred milliseconds after the crossing the push is accepted.
         clockNow = 1400L;
-        Check("guard ends after 400 ms", clockNow > 0L && c.PhoneMove(100) && c.Mode == KvmMode.Pc);
+        Check("guard ends after 400 ms", c.PhoneMove(100) && c.Mode == KvmMode.Pc);
 
         // Distance rule: 80 units away from the PC edge the guard ends even before 400 ms.
         clockNow = 5000L;
