@@ -871,11 +871,11 @@ public class KvmEngine : IDisposable
         {
             _hotkeyVk = vk;
             byte[] none = Array.Empty<byte>();
-            // 0x01 is left Ctrl and 0x19 the HID usage for V. The last report restores what the
-            // user still holds, so those keys stay down on the phone.
-            _queue.Enqueue((false, HidReports.Keyboard(0x01, none)));
-            _queue.Enqueue((false, HidReports.Keyboard(0x01, new byte[] { 0x19 })));
-            _queue.Enqueue((false, HidReports.Keyboard(0x01, none)));
+            // 0x19 is the HID usage for V. The last report restores what the user still holds, so
+            // those keys stay down on the phone.
+            _queue.Enqueue((false, HidReports.Keyboard(KeyMap.Ctrl, none)));
+            _queue.Enqueue((false, HidReports.Keyboard(KeyMap.Ctrl, new byte[] { 0x19 })));
+            _queue.Enqueue((false, HidReports.Keyboard(KeyMap.Ctrl, none)));
             _queue.Enqueue((false, _keyboard.Snapshot()));
             _signal.Set();
             Log.Write("paste: Ctrl+V sent to the phone");
